@@ -288,7 +288,7 @@ namespace SpongeMod
             // amount.
             _changed = false;
             if (Plugin.VanillaSpongePrefabName == null || __instance == null ||
-                __instance.gameObject.name != Plugin.VanillaSpongePrefabName) return;
+                __instance.gameObject.name.Replace("(Clone)", "") != Plugin.VanillaSpongePrefabName) return;
 
             _originalAmount = __instance.m_amount;
             // For example, an amount of 2 with a multiplier of 1.5 gives 3. A multiplier of zero
