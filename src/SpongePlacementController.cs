@@ -328,7 +328,7 @@ internal sealed class SpongePlacementController : MonoBehaviour {
 
         // Escape is checked first, so pressing it in the same frame as a click cancels instead of
         // placing.
-        if (Input.GetKeyDown(KeyCode.Escape)) { Cancel(); }
+        if (Input.GetKeyDown(KeyCode.Escape)) { player.UnequipItem(_sourceItem, true); Cancel(); }
         else if (Input.GetMouseButtonDown(0)) Confirm();
     }
 

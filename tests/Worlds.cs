@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using HarmonyLib;
 using SpongeExample;
+using SpongeMod;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +18,13 @@ namespace Sponge.Tests
         private World _world;
 
         protected World World { get { return _world ?? (_world = new World(ConfigPath)); } }
+        internal static List<SpongeDryZone> Zones { get { return SpongeDryZone.Instances; } }
+        private Traverse Controller { get { return Traverse.Create(World.Controller); } }
+        protected bool Valid { get { return Controller.Field("_valid").GetValue<bool>(); } }
+        protected string Mode { get { return Controller.Field("_mode").GetValue().ToString(); } }
+        protected GameObject Preview { get { return Controller.Field("_preview").GetValue<GameObject>(); } }
+        protected Color EdgeColor { get { return Controller.Field("_previewMaterial").GetValue<Material>().color; } }
+        protected Color FillColor { get { return Controller.Field("_placementFillMaterial").GetValue<Material>().color; } }
 
         protected World Load(Action<World> beforePrefabsLoaded = null)
         {
@@ -26,6 +37,31 @@ namespace Sponge.Tests
             foreach (string line in lines) Assert.Equal("", World.Run(line));
         }
 
-        public void Dispose() { _world?.Dispose(); }
+        protected static string Capture(Action action)
+        {
+            TextWriter original = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            return log.ToString();
+        }
+
+        protected static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
+        {
+            Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected + ", got " + actual);
+        }
+
+        public void Dispose()
+        {
+            _world?.Dispose();
+            if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
+        }
     }
 }
