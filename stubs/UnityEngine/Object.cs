@@ -28,7 +28,6 @@ namespace UnityEngine
         public int GetInstanceID() { return m_id; }
         public override int GetHashCode() { return m_id; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && IsNull(this); }
-        public override string ToString() { return name; }
 
         private static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.m_destroyed; }
         public static bool operator ==(Object a, Object b) { return IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b); }
@@ -226,7 +225,6 @@ namespace UnityEngine
         public Transform transform { get { return m_gameObject.transform; } }
         public override string name { get { return m_gameObject.name; } set { m_gameObject.name = value; } }
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
     }
 
     public class Behaviour : Component

@@ -191,15 +191,8 @@ namespace UnityEngine
     {
         private Color32[] m_pixels;
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            m_pixels = new Color32[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { m_pixels = new Color32[width * height]; }
 
-        public int width { get; }
-        public int height { get; }
         public void SetPixels32(Color32[] colors) { m_pixels = (Color32[])colors.Clone(); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
