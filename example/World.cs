@@ -38,6 +38,7 @@ namespace SpongeExample
             Type pluginType = assembly.GetTypes().First(t => t.IsDefined(typeof(BepInPlugin), false));
             Plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
 
+            new GameObject("_NetScene").AddComponent<ZNetScene>();
             Prefabs.SetActive(false);
             GameObject hammer = Prefab("Hammer", typeof(ZNetView), typeof(ItemDrop));
             GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(Child(hammer, "attach").transform, false);
@@ -54,8 +55,6 @@ namespace SpongeExample
             });
             for (int i = 1; i <= 3; i++) Prefab("Sponge" + i + "_RtD", typeof(ZNetView), typeof(Destructible), typeof(BoxCollider));
             Prefab("SeaSponge", typeof(ZNetView), typeof(Pickable)).GetComponent<Pickable>().m_amount = 2;
-            var netScene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            netScene.m_prefabs.AddRange(Prefabs.GetComponentsInChildren<Transform>(true).Skip(1).Where(t => t.parent == Prefabs.transform).Select(t => t.gameObject));
 
             var sea = new GameObject("Sea");
             sea.transform.position = new Vector3(20f, SeaLevel, 0f);
@@ -223,6 +222,7 @@ namespace SpongeExample
         private GameObject Prefab(string name, params Type[] components)
         {
             GameObject prefab = Child(Prefabs, name);
+            ZNetScene.instance.m_prefabs.Add(prefab);
             foreach (Type component in components) prefab.AddComponent(component);
             ItemDrop item = prefab.GetComponent<ItemDrop>();
             if (item != null) item.m_itemData.m_dropPrefab = prefab;
