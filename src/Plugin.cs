@@ -80,7 +80,7 @@ namespace SpongeMod
             HeldModelOffset = Config.Bind("Visuals", "HeldModelOffset", new Vector3(0f, 0f, 0.06f),
                 "Local held-model offset in metres. Restart after changing.");
             FollowWaterSurface = Config.Bind("Placement", "FollowWaterSurface", true,
-                "Keep the top of surface placements at current water height. Hold Left Alt for free-height placement.");
+                "Keep the top of surface placements at current water height. Hold Left Control for free-height placement.");
             DryPreviewColor = BindHex("DryPreviewColor", "#1AFF33FF", "Valid drying preview edges");
             RefillPreviewColor = BindHex("RefillPreviewColor", "#268CFFFF", "Valid refill preview edges");
             InvalidPreviewColor = BindHex("InvalidPreviewColor", "#FF1A1AFF", "Invalid placement preview edges");
