@@ -7,7 +7,7 @@ namespace SpongeExample
         private static void Main()
         {
             var world = new World();
-            Console.WriteLine("Sponge example host. One action a line: use ITEM, aim X Y Z, goto X Y Z, key KEY, hold KEY, release KEY, click, scroll N, drop ITEM, pick PREFAB, set KEY VALUE, frames N, pause, resume, status.");
+            Console.WriteLine("Sponge example host. One action a line: use ITEM, aim X Y Z, goto X Y Z, key KEY, hold KEY, release KEY, click, scroll N, drop ITEM [N], pick PREFAB, set KEY VALUE, frames N, pause, resume, status.");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

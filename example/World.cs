@@ -146,9 +146,9 @@ namespace SpongeExample
                         if (dropped == null) return "no " + words[1] + " in the inventory";
                         ItemDrop drop = UnityEngine.Object.Instantiate(dropped.m_dropPrefab, Aim, Quaternion.identity).GetComponent<ItemDrop>();
                         drop.m_itemData = dropped.Clone();
-                        drop.m_itemData.m_stack = 1;
+                        drop.m_itemData.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
                         drop.m_itemData.m_equipped = false;
-                        Player.GetInventory().RemoveItem(dropped, 1);
+                        Player.GetInventory().RemoveItem(dropped, drop.m_itemData.m_stack);
                         break;
                     case "pick":
                         GameObject prefab = PrefabManager.Instance.GetPrefab(words[1]);
@@ -191,6 +191,8 @@ namespace SpongeExample
             var localization = LocalizationManager.Instance.GetLocalization();
             text.AppendLine("inventory: " + string.Join(", ", Player.GetInventory().GetAllItems().Select(i =>
                 localization.Localize(i.m_shared.m_name) + " x" + i.m_stack + (i.m_equipped ? " (equipped)" : ""))));
+            text.AppendLine("ground: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ItemDrop>().Select(d =>
+                localization.Localize(d.m_itemData.m_shared.m_name) + " x" + d.m_itemData.m_stack)));
             text.AppendLine("zones: " + (SpongeDryZone.Instances.Count == 0 ? "none" : string.Join("; ", SpongeDryZone.Instances.Select(z =>
                 string.Format(CultureInfo.InvariantCulture, "centre {0} size {1:F2} yaw {2:F1}", z.transform.position, z.Size, z.transform.eulerAngles.y)))));
             var controller = Traverse.Create(Controller);

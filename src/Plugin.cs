@@ -198,7 +198,7 @@ namespace SpongeMod
                 if (path == null)
                 {
                     bool wet = wanted.Contains("wet");
-                    bool dry = wanted.Contains("dry");
+                    bool dry = wanted.Contains("dry") || wanted.Contains("dried");
                     path = Directory.GetFiles(searchDir, "*.png").FirstOrDefault(p =>
                     {
                         string n = Path.GetFileNameWithoutExtension(p).ToLowerInvariant();

@@ -457,6 +457,8 @@ namespace SpongeMod
                 SurfaceState state = pair.Value;
                 if (state.Filter == null || state.RuntimeMesh == null)
                 {
+                    // The runtime copy outlives its unloaded filter, so it is freed here.
+                    UnityEngine.Object.Destroy(state.RuntimeMesh);
                     (invalid ?? (invalid = new List<int>())).Add(pair.Key);
                     continue;
                 }

@@ -249,8 +249,8 @@ namespace SpongeMod
             ItemDrop drop = item.GetComponent<ItemDrop>();
             if (drop != null)
             {
-                // The spawned wet sponge is a single item, whatever the dried drop's stack was.
-                drop.m_itemData.m_stack = 1;
+                // The spawned wet sponge keeps the dried drop's whole stack, so no sponge is lost.
+                drop.m_itemData.m_stack = _itemDrop.m_itemData.m_stack;
                 drop.m_itemData.m_dropPrefab = Plugin.WetSpongePrefab;
             }
             // Networked objects are destroyed through ZNetScene so the removal syncs. Other

@@ -89,6 +89,13 @@ namespace Sponge.Tests
         }
 
         [Fact]
+        public void ADroppedStackOfDriedSpongesBecomesAWetStackOfTheSameSize()
+        {
+            Play("aim 3 30 0", "drop DriedSponge 3", "frames 20");
+            Assert.Equal(3, Object.FindObjectsOfType<ItemDrop>().Single().m_itemData.m_stack);
+        }
+
+        [Fact]
         public void TheOwnerPushesItsConfiguredSizeAndOtherPeersKeepWhatTheirOwnerWrote()
         {
             Play("use DriedSponge", "aim 3 30 0", "click", "aim 6 30 3", "click");
