@@ -146,7 +146,7 @@ namespace SpongeExample
                         if (dropped == null) return "no " + words[1] + " in the inventory";
                         ItemDrop drop = UnityEngine.Object.Instantiate(dropped.m_dropPrefab, Aim, Quaternion.identity).GetComponent<ItemDrop>();
                         drop.m_itemData = dropped.Clone();
-                        drop.m_itemData.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
+                        drop.m_itemData.m_stack = words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1;
                         drop.m_itemData.m_equipped = false;
                         Player.GetInventory().RemoveItem(dropped, drop.m_itemData.m_stack);
                         break;
