@@ -100,19 +100,19 @@ namespace SpongeMod
                 return false;
             }
 
-            int originalWeaponSwitchStack = item.m_stack;
+            int originalStack = item.m_stack;
             bool equipped = false;
             try
             {
-                 // EquipItem sees a stack of one. The finally block restores the real count even
-                 // if EquipItem throws, so the stack size is never lost.
-                 item.m_stack = 1;
-                 equipped = player.EquipItem(item, true);
-             }
-             finally
-             {
-                 item.m_stack = originalWeaponSwitchStack;
-             }
+                // EquipItem sees a stack of one. The finally block restores the real count even
+                // if EquipItem throws, so the stack size is never lost.
+                item.m_stack = 1;
+                equipped = player.EquipItem(item, true);
+            }
+            finally
+            {
+                item.m_stack = originalStack;
+            }
             if (!equipped)
             {
                 Plugin.Log?.LogWarning("Could not equip " + prefabName + " through Hammer-style EquipItem.");
@@ -160,7 +160,7 @@ namespace SpongeMod
     [HarmonyPatch(typeof(GameCamera), "UpdateCamera")]
     internal static class SpongeCameraZoomPatch
     {
-        private static readonly System.Reflection.FieldInfo ZoomSensitivity =
+        private static readonly FieldInfo ZoomSensitivity =
             AccessTools.Field(typeof(GameCamera), "m_zoomSens");
 
         private static bool ShouldBlockZoom()
