@@ -104,7 +104,6 @@ namespace SpongeMod
             PrefabManager.OnVanillaPrefabsAvailable += OnVanillaPrefabsAvailable;
             _harmony = new Harmony(ModGuid);
             _harmony.PatchAll();
-            Instance = this;
             Log = Logger;
             gameObject.AddComponent<SpongePlacementController>();
         }
@@ -239,8 +238,7 @@ namespace SpongeMod
                     texture.wrapMode = TextureWrapMode.Clamp;
                     texture.filterMode = FilterMode.Bilinear;
 
-                    var sprite = Sprite.Create(texture, new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), 100f);
-                    return sprite;
+                    return Sprite.Create(texture, new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), 100f);
                 }
             }
             catch (Exception ex)
@@ -370,7 +368,7 @@ namespace SpongeMod
             }
             else
             {
-                itemDrop.m_itemData.m_shared.m_icons = System.Array.Empty<Sprite>();
+                itemDrop.m_itemData.m_shared.m_icons = Array.Empty<Sprite>();
                 Logger.LogError($"{prefabName}: custom icon is NULL. Check BepInEx/LogOutput.log.");
             }
 
@@ -472,7 +470,7 @@ namespace SpongeMod
             // RtDOcean marine sponges: prefab names Sponge1_RtD..Sponge11_RtD.
             for (int index = 1; index <= 11; index++)
             {
-                string name = ModName + index + "_RtD";
+                string name = "Sponge" + index + "_RtD";
                 GameObject prefab = PrefabManager.Instance.GetPrefab(name);
                 if (prefab == null) continue;
 
@@ -494,9 +492,9 @@ namespace SpongeMod
                     if (component == null || component is Transform || component is ZNetView) continue;
                     if (component is Pickable) continue;
                     string componentType = component.GetType().Name;
-                    if (componentType.IndexOf("WearNTear", System.StringComparison.OrdinalIgnoreCase) >= 0
-                        || componentType.IndexOf("Destruct", System.StringComparison.OrdinalIgnoreCase) >= 0
-                        || componentType.IndexOf("MineRock", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (componentType.IndexOf("WearNTear", StringComparison.OrdinalIgnoreCase) >= 0
+                        || componentType.IndexOf("Destruct", StringComparison.OrdinalIgnoreCase) >= 0
+                        || componentType.IndexOf("MineRock", StringComparison.OrdinalIgnoreCase) >= 0)
                         UnityEngine.Object.DestroyImmediate(component);
                 }
 
@@ -509,7 +507,7 @@ namespace SpongeMod
             }
 
             // Also support a generic/other mod's sponge prefab when present.
-            string[] candidateNames = { ModName, "sponge", "OceanSponge", "ocean_sponge", "SeaSponge", "sea_sponge" };
+            string[] candidateNames = { "Sponge", "sponge", "OceanSponge", "ocean_sponge", "SeaSponge", "sea_sponge" };
             GameObject seaSponge = FindFirstPrefab(candidateNames);
             if (seaSponge != null)
             {
