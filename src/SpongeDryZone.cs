@@ -475,7 +475,6 @@ namespace SpongeMod
 
                 Vector3[] adjusted = (Vector3[])state.OriginalVertices.Clone();
                 Transform transform = state.Filter.transform;
-                bool changed = false;
                 for (int i = 0; i < adjusted.Length; i++)
                 {
                     Vector3 world = transform.TransformPoint(state.OriginalVertices[i]);
@@ -484,18 +483,9 @@ namespace SpongeMod
                     // that is already lower.
                     world.y = Mathf.Min(world.y, y + 0.02f);
                     adjusted[i] = transform.InverseTransformPoint(world);
-                    changed = true;
                 }
-                if (changed)
-                {
-                    state.RuntimeMesh.vertices = adjusted;
-                    state.RuntimeMesh.RecalculateBounds();
-                }
-                else
-                {
-                    state.RuntimeMesh.vertices = adjusted;
-                    state.RuntimeMesh.RecalculateBounds();
-                }
+                state.RuntimeMesh.vertices = adjusted;
+                state.RuntimeMesh.RecalculateBounds();
             }
             if (invalid != null)
                 foreach (int id in invalid) Surfaces.Remove(id);
