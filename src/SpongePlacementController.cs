@@ -479,16 +479,16 @@ internal sealed class SpongePlacementController : MonoBehaviour {
             Vector3 currentZ = placementRotation * Vector3.forward;
             // Outside a direct aim hit, each zone offers six candidates: above, below, and four
             // sides offset by the projected half-width of the yawed new cube.
-            float horizontalOffset = zone.Size * 0.5f + halfSize
+            float xOffset = zone.Size * 0.5f + halfSize
                 * (Mathf.Abs(Vector3.Dot(zoneX, currentX)) + Mathf.Abs(Vector3.Dot(zoneX, currentZ)));
-            float verticalForwardOffset = zone.Size * 0.5f + halfSize
+            float zOffset = zone.Size * 0.5f + halfSize
                 * (Mathf.Abs(Vector3.Dot(zoneZ, currentX)) + Mathf.Abs(Vector3.Dot(zoneZ, currentZ)));
             Vector3 above = zoneCenter + Vector3.up * (zone.Size * 0.5f + halfSize);
             Vector3 below = zoneCenter - Vector3.up * (zone.Size * 0.5f + halfSize);
-            Vector3 left = zoneCenter - zoneX * horizontalOffset;
-            Vector3 right = zoneCenter + zoneX * horizontalOffset;
-            Vector3 back = zoneCenter - zoneZ * verticalForwardOffset;
-            Vector3 forward = zoneCenter + zoneZ * verticalForwardOffset;
+            Vector3 left = zoneCenter - zoneX * xOffset;
+            Vector3 right = zoneCenter + zoneX * xOffset;
+            Vector3 back = zoneCenter - zoneZ * zOffset;
+            Vector3 forward = zoneCenter + zoneZ * zOffset;
             if (_snapMode == SnapMode.Auto || _snapMode == SnapMode.Top) ConsiderSnap(target, above, zone, ref nearest, ref best, ref bestDistance);
             if (_snapMode == SnapMode.Auto || _snapMode == SnapMode.Bottom) ConsiderSnap(target, below, zone, ref nearest, ref best, ref bestDistance);
             if (_snapMode == SnapMode.Auto || _snapMode == SnapMode.Side) {
